@@ -24,7 +24,7 @@ namespace Bridevel.NetworkPrinterScanner
             _list.Columns.Add("IP", 110);
             _list.Columns.Add("시리얼", 160);
             _scanButton.Click += ScanButton_Click;
-            // Fill is docked first so that it takes only the room the top and bottom leave.
+            // Added first, the list is laid out last, so it fills only what the button and status leave.
             Controls.Add(_list);
             Controls.Add(_scanButton);
             Controls.Add(_status);
