@@ -53,7 +53,6 @@ namespace Bridevel.NetworkPrinterScanner
             _scanButton.Text = "중지";
             _cts = new CancellationTokenSource();
             CancellationToken token = _cts.Token;
-            int found = 0;
             try
             {
                 await Task.WhenAll(Enumerable.Range(1, 254).Select(async i =>
@@ -62,13 +61,12 @@ namespace Bridevel.NetworkPrinterScanner
                     PrinterInfo p = await PrinterProbe.TryProbeAsync(prefix + i, token);
                     if (p == null) return;
                     _list.Items.Add(new ListViewItem(new[] { p.Manufacturer, p.Model, p.Ip, p.Serial }));
-                    found++;
                 }));
-                _status.Text = "검색 완료: 프린터 " + found + "대";
+                _status.Text = "검색 완료: 프린터 " + _list.Items.Count + "대";
             }
             catch (OperationCanceledException)
             {
-                _status.Text = "검색 중지: 프린터 " + found + "대";
+                _status.Text = "검색 중지: 프린터 " + _list.Items.Count + "대";
             }
             finally
             {
