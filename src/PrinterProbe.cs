@@ -3,11 +3,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
-using System.Runtime.CompilerServices;
 
 namespace Bridevel.NetworkPrinterScanner
 {

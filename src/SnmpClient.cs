@@ -50,7 +50,7 @@ namespace Bridevel.NetworkPrinterScanner
             // Version 0 is SNMPv1. 0xA0 below is GetRequest, and 0x05 0x00 is the NULL value that
             // a request carries.
             byte[] version = Tlv(0x02, new byte[] { 0x00 });
-            byte[] community = Tlv(0x04, System.Text.Encoding.ASCII.GetBytes("public"));
+            byte[] community = Tlv(0x04, Encoding.ASCII.GetBytes("public"));
             byte[] reqId = Tlv(0x02, EncodeInteger(requestId));
             byte[] err = Tlv(0x02, new byte[] { 0x00 });
             byte[] errIndex = Tlv(0x02, new byte[] { 0x00 });
@@ -126,9 +126,9 @@ namespace Bridevel.NetworkPrinterScanner
             if (len <= 0) return null;
             byte[] b = new byte[len];
             Buffer.BlockCopy(data, start, b, 0, len);
-            string txt = System.Text.Encoding.UTF8.GetString(b).Trim(new char[] { '\0', ' ', '\r', '\n', '\t' });
+            string txt = Encoding.UTF8.GetString(b).Trim(new char[] { '\0', ' ', '\r', '\n', '\t' });
             // UTF8 decode on bad bytes uses replacement chars; fallback to Default.
-            if (txt.Count(ch => ch == '\uFFFD') > 2) return System.Text.Encoding.Default.GetString(b).Trim(new char[] { '\0', ' ', '\r', '\n', '\t' });
+            if (txt.Count(ch => ch == '\uFFFD') > 2) return Encoding.Default.GetString(b).Trim(new char[] { '\0', ' ', '\r', '\n', '\t' });
             return txt;
         }
 
