@@ -98,10 +98,9 @@ namespace Bridevel.NetworkPrinterScanner
                 serial = null;
             }
 
-            string manufacturer = DetectManufacturer(model);
             return new PrinterInfo
             {
-                Manufacturer = manufacturer,
+                Manufacturer = DetectManufacturer(model),
                 Model = NormalizeModel(model),
                 Ip = ip,
                 Serial = serial ?? ""
