@@ -12,17 +12,17 @@ namespace Bridevel.NetworkPrinterScanner
     {
         public static async Task<string> GetStringAsync(string host, string oid, int timeoutMs, CancellationToken token)
         {
-            byte[] bytes = BuildGetRequest(oid);
+            byte[] request = BuildGetRequest(oid);
             using (UdpClient udp = new UdpClient())
             {
                 // Closing the socket on cancellation makes a pending send or receive fault, and
                 // the catch below turns that into null.
-                IDisposable disposable = token.Register(delegate { try { udp.Close(); } catch {} });
+                IDisposable registration = token.Register(delegate { try { udp.Close(); } catch {} });
                 try
                 {
                     udp.Client.ReceiveTimeout = timeoutMs;
                     udp.Connect(host, 161);
-                    await udp.SendAsync(bytes, bytes.Length).ConfigureAwait(false);
+                    await udp.SendAsync(request, request.Length).ConfigureAwait(false);
                     Task<UdpReceiveResult> receive = udp.ReceiveAsync();
                     // ReceiveAsync here has no timeout of its own, so this delay bounds the wait.
                     // A cancelled delay also finishes first, so cancellation returns null as well.
@@ -37,7 +37,7 @@ namespace Bridevel.NetworkPrinterScanner
                 }
                 finally
                 {
-                    disposable.Dispose();
+                    registration.Dispose();
                 }
             }
         }
